@@ -1,0 +1,27 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace BusinessIntelligenceDesktopRecorder
+{
+	delegate void TaskTimerCallback(object state);
+	sealed class TaskSchedulerTimer : CancellationTokenSource, IDisposable
+	{
+		internal TaskSchedulerTimer(TaskTimerCallback callback, object state, int dueTime, int period)
+		{
+			Task.Delay(dueTime, Token).ContinueWith((t, s) =>
+			{
+				var t2 = (Tuple<TaskTimerCallback, object>)s;
+				t2.Item1(t2.Item2);
+			}, Tuple.Create(callback, state),
+				CancellationToken.None,
+				TaskContinuationOptions.NotOnCanceled | TaskContinuationOptions.NotOnFaulted | TaskContinuationOptions.ExecuteSynchronously,
+				TaskScheduler.Default);
+		}
+
+		public new void Dispose()
+		{
+			Cancel();
+		}
+	}
+}

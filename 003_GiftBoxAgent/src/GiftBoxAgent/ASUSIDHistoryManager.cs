@@ -1,0 +1,10 @@
+using BusinessIntelligenceUploader.ActionData;
+using GiftBox.Common;
+using GiftBox.Core;
+
+namespace GiftBoxAgent
+{
+    class ASUSIDHistoryManager
+    {
+    }
+}
