@@ -77,6 +77,7 @@ namespace BusinessIntelligenceUploader
     {
         Success = 0,
         Fail = 1,
+        InvalidParser = 2,
         NoRecords = 3,
         NetRetryFail = 4
     }
