@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using BusinessIntelligenceDesktopRecorder.CustomizeInfoBuilder;
 
@@ -15,6 +16,8 @@ namespace BusinessIntelligenceDesktopRecorder
 		public event TimeOutNotify TimeOutNotifyHandler;
 
 		private readonly IList<Task> _dispatchingTasks;
+		// One write at a time, so that no hit finds the record file still held by the one before.
+		private readonly SemaphoreSlim _writeLock = new SemaphoreSlim(1, 1);
 		private DateTime _startTime;
 		private DateTime _endTime;
 
@@ -68,6 +71,7 @@ namespace BusinessIntelligenceDesktopRecorder
 
 		private async Task DispatchIOImmediateHitWithFileAsync(string param, string fileName)
 		{
+			await _writeLock.WaitAsync();
 			try
 			{
 				using (FileStream inputStream = new FileStream(_location + fileName, FileMode.Append))
@@ -91,6 +95,10 @@ namespace BusinessIntelligenceDesktopRecorder
 			catch (Exception e)
 			{
 			}
+			finally
+			{
+				_writeLock.Release();
+			}
 		}
 
 		private void DispatchIOImmediateHitFunAsync(string param, string fileName = null)
@@ -105,6 +113,7 @@ namespace BusinessIntelligenceDesktopRecorder
 
 		private async Task DispatchIOImmediateHitAsync(string param)
 		{
+			await _writeLock.WaitAsync();
 			try
 			{
 				using (FileStream inputStream = new FileStream(_location + _fileName, FileMode.Append))
@@ -128,6 +137,10 @@ namespace BusinessIntelligenceDesktopRecorder
 			}
 			catch (Exception e)
 			{
+			}
+			finally
+			{
+				_writeLock.Release();
 			}
 		}
 
@@ -180,6 +193,11 @@ namespace BusinessIntelligenceDesktopRecorder
 
 		private void TimerExpireHandler(object state)
 		{
+			string endedFileName = _fileName;
+
+			_changeFileNameTimer = null;
+			InitTimer();
+			TimeOutNotifyHandler?.Invoke(endedFileName);
 		}
 
 		public virtual async void EnqueueImmediatelyHit(string @params, string fileName)
