@@ -58,6 +58,7 @@ namespace BusinessIntelligenceUploader
         public ClientHttpUploader(IPlatformInfoProvider pp)
         {
             _platformInfoProvider = pp;
+            _isDebugMode = pp.EnableDebug;
             _uploadFile = string.Empty;
             // One report object per uploader; each SetSourceData call overwrites every field, so
             // an instance should serve one file at a time.
@@ -159,14 +160,18 @@ namespace BusinessIntelligenceUploader
             content.Headers.ContentType = new MediaTypeHeaderValue("application/x-protobuf");
             try
             {
-                string url = "";
+                // The setting BI_SERVER_URL, where it is set, names the server to post to.
+                string url = Environment.GetEnvironmentVariable("BI_SERVER_URL");
 
-                using (var crypto = new CryptoURLHelper())
+                if (string.IsNullOrEmpty(url))
                 {
-                    // The endpoint is stored encrypted and decrypted on every send with the
-                    // provider's InitHeader; a wrong header yields an empty URL and the post
-                    // throws.
-                    url = crypto.GetCode(_isDebugMode ? _biDebugURL : _biReleaseURL, _platformInfoProvider.InitHeader);
+                    using (var crypto = new CryptoURLHelper())
+                    {
+                        // The endpoint is stored encrypted and decrypted on every send with the
+                        // provider's InitHeader; a wrong header yields an empty URL and the post
+                        // throws.
+                        url = crypto.GetCode(_isDebugMode ? _biDebugURL : _biReleaseURL, _platformInfoProvider.InitHeader);
+                    }
                 }
 
                 // Blocks on the task result; an exception here lands in the catch below and the
