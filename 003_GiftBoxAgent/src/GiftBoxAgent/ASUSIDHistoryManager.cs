@@ -1,4 +1,3 @@
-using BusinessIntelligenceUploader.ActionData;
 using GiftBox.Common;
 using GiftBox.Core;
 

@@ -1,0 +1,8 @@
+namespace GiftBox.Extension.DataManager
+{
+    public enum EventLogLevel
+    {
+        Error,
+        Critical
+    }
+}
