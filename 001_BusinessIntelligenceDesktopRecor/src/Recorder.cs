@@ -143,6 +143,7 @@ namespace BusinessIntelligenceDesktopRecorder
 
 		public async Task RecordCustomizeIdAsync(string id, bool forceCalculatePageView = false)
 		{
+			if (forceCalculatePageView) TimeOutHandler(null);
 			await Task.Run(() => { WriteDown(HitDataContract.Builder(((RecordIOManeger)_recordDispatcher).BRIVERIA_ID = string.IsNullOrEmpty(id) ? "none" : id)); });
 		}
 

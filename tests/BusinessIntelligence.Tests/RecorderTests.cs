@@ -60,6 +60,19 @@ namespace BusinessIntelligence.Tests
         }
 
         [Fact]
+        public async Task ForcedPageTimeOnAnAsyncIdChangeLandsUnderTheFirstAccount()
+        {
+            string folder = TestFolders.NewRecordFolder();
+            Recorder recorder = Adapter.CreateRecorder("async-id", "paula", TestFolders.SerialNumber, folder);
+            recorder.RecordCustomizePageView("home", BusinessIntelligenceDesktopRecorder.USER_VIEW_PAGES.Carousel, BusinessIntelligenceDesktopRecorder.APP_SUBJECTS.Giftbox_UWP);
+            await recorder.RecordCustomizeIdAsync("quinn", true);
+            await recorder.CloseAsync();
+
+            var accounts = ReadBack(Assert.Single(Directory.GetFiles(folder, "*.abi")));
+            Assert.Equal(USER_BEHAVIOR.Timing, Assert.Single(accounts["paula"].Client_Events, e => e.EventPage == BusinessIntelligenceUploader.USER_VIEW_PAGES.Carousel).EventAction);
+        }
+
+        [Fact]
         public async Task EmptyLocationTurnsRecordingOff()
         {
             string folder = TestFolders.NewRecordFolder();
