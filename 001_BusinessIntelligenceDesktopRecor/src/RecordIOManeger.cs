@@ -158,6 +158,7 @@ namespace BusinessIntelligenceDesktopRecorder
 					_startTime.Minute,
 					_startTime.Second);//UTCTime
 
+			_writeLock.Wait();
 			try
 			{
 				using (FileStream inputStream = new FileStream(_location + _fileName, FileMode.Append))
@@ -180,6 +181,7 @@ namespace BusinessIntelligenceDesktopRecorder
 			}
 			finally
 			{
+				_writeLock.Release();
 				_endTime = _endTime.AddSeconds(3600 - _startTime.Second);
 
 				if (_changeFileNameTimer != null)

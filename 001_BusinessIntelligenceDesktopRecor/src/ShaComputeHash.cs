@@ -21,6 +21,7 @@ namespace BusinessIntelligenceDesktopRecorder
 			{
 				string trimStr = hashSource.Trim();
 				byte[] plainTextBytes = Encoding.UTF8.GetBytes(trimStr);
+				_sha256?.Dispose();
 				_sha256 = SHA256.Create();
 				string hashStr = (BitConverter.ToString(_sha256.ComputeHash(plainTextBytes)));
 
@@ -59,6 +60,7 @@ namespace BusinessIntelligenceDesktopRecorder
 
 		public void Dispose()
 		{
+			_sha256?.Dispose();
 			GC.SuppressFinalize(this);
 		}
 	}
