@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -114,6 +115,42 @@ namespace BusinessIntelligence.Tests
             string second = await RecordFile("bob");
             Assert.Equal(BIManagerStatus.Success, Upload(_controller.StartHttpUploadAsync, Path.GetDirectoryName(second)));
             AssertUploadedOnce(second, "bob");
+        }
+
+        [Fact]
+        public async Task ARunAfterAFailedTaskListRunSucceeds()
+        {
+            string failed = await RecordFile("bob");
+            Assert.Equal(BIManagerStatus.Fail, Upload(_controller.StartTaskListAsync, Path.GetDirectoryName(failed), null));
+            Assert.True(File.Exists(failed));
+
+            string file = await RecordFile("bob");
+            Assert.Equal(BIManagerStatus.Success, Upload(_controller.StartTaskListAsync, Path.GetDirectoryName(file)));
+            AssertUploadedOnce(file, "bob");
+        }
+
+        [Fact]
+        public async Task SeveralFilesParsedTogetherAreReportedOnceAndAllDeleted()
+        {
+            string first = await RecordFile("frank");
+            string second = await RecordFile("frank");
+            var parser = new SemanticsStatistics(new List<string> { first, second }, TestFolders.SerialNumber);
+            parser.ParserAndStatistics();
+            parser.UploadDataToServer(new ClientHttpUploader(_controller));
+
+            Assert.False(File.Exists(first));
+            Assert.False(File.Exists(second));
+            GiftBoxAccountEvents events = Assert.Single(Assert.Single(_reports).Client_AccountEvents);
+            Assert.Equal(4, events.Client_Events.Single(e => e.EventAction == USER_BEHAVIOR.Click).EventCount);
+        }
+
+        [Fact]
+        public void EventsCompareWithNull()
+        {
+            GiftBoxClientEvent missing = null;
+            Assert.True(missing == null);
+            Assert.False(new GiftBoxClientEvent() == missing);
+            Assert.True(missing != new GiftBoxClientEvent());
         }
 
         [Fact]

@@ -19,10 +19,10 @@ namespace BusinessIntelligenceUploader
 
         public void Dispose()
         {
-            // Clearing the shared Lazy first means later Context reads get no instance, and a
+            // Replacing the shared Lazy first means later Context reads get a new instance, and a
             // second Dispose call does nothing.
             var instance = LazyInstance;
-            LazyInstance = null;
+            LazyInstance = new Lazy<BusinessIntelligenceController>(() => new BusinessIntelligenceController());
             if (instance != null && instance.IsValueCreated && !ReferenceEquals(instance.Value, this))
             {
                 instance.Value.Dispose();

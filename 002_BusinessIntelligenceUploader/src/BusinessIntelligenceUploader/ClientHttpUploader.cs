@@ -10,6 +10,7 @@ namespace BusinessIntelligenceUploader
     using System.Net;
     using System.Net.Http;
     using System.Net.Http.Headers;
+    using System.Threading;
     using System.Management;
 
     /// <summary>
@@ -96,9 +97,9 @@ namespace BusinessIntelligenceUploader
                     _reportData.Client_ManufacturingDate = _platformInfoProvider.Client_ManufacturingDate;
                     _reportData.Client_WindowsAccount = "n/a";
                     _reportData.Track_ProtocolVer = _platformInfoProvider.ProtocolVer;
-                    // Post-increment sends the current value, so the first report in a process
+                    // The value before the increment is sent, so the first report in a process
                     // carries 0.
-                    _reportData.Track_Serial_Count = ticker++;
+                    _reportData.Track_Serial_Count = Interlocked.Increment(ref ticker) - 1;
 
                     SendSingleHttpClientPost();
                 }
@@ -135,7 +136,7 @@ namespace BusinessIntelligenceUploader
                     _reportData.Client_ManufacturingDate = _platformInfoProvider.Client_ManufacturingDate;
                     _reportData.Client_WindowsAccount = "n/a";
                     _reportData.Track_ProtocolVer = _platformInfoProvider.ProtocolVer;
-                    _reportData.Track_Serial_Count = ticker++;
+                    _reportData.Track_Serial_Count = Interlocked.Increment(ref ticker) - 1;
 
                     SendSingleHttpClientPost();
                 }

@@ -36,6 +36,7 @@ namespace BusinessIntelligenceUploader
         public static bool operator ==(GiftBoxClientEvent x, GiftBoxClientEvent y)
         {
             var isEqual = false;
+            if ((object)x == null || (object)y == null) return ReferenceEquals(x, y);
             if((x.EventAction == y.EventAction) && (x.EventAppID == y.EventAppID) && (x.EventPage == y.EventPage)
                     && (x.EventSubject == y.EventSubject) && (x.EventCatalog == y.EventCatalog))
             {
@@ -47,6 +48,7 @@ namespace BusinessIntelligenceUploader
         public static bool operator !=(GiftBoxClientEvent x, GiftBoxClientEvent y)
         {
             var isNotEqual = false;
+            if ((object)x == null || (object)y == null) return !ReferenceEquals(x, y);
             if ((x.EventAction != y.EventAction) || (x.EventAppID != y.EventAppID) || (x.EventPage != y.EventPage)
                     || (x.EventSubject != y.EventSubject) || (x.EventCatalog != y.EventCatalog))
             {

@@ -67,6 +67,7 @@ namespace BusinessIntelligenceUploader
                 // A fresh token source per run, because the finally block disposes and clears the
                 // previous one.
                 cts = new CancellationTokenSource();
+                _taskList.Clear();
                 SemaphoreSlim concurrencySemaphore = new SemaphoreSlim(_maxConcurrency);
 
                 try
@@ -128,12 +129,11 @@ namespace BusinessIntelligenceUploader
                 }
                 finally
                 {
-                    // _taskList is never cleared, so a later run on the same instance also waits
-                    // on tasks from earlier runs.
                     cts?.Dispose();
                     cts = null;
-                    concurrencySemaphore?.Dispose();
-                    concurrencySemaphore = null;
+                    // After a timeout the tasks still waiting or running use the semaphore: it is
+                    // disposed when the last of them ends.
+                    Task.WhenAll(_taskList.ToArray()).ContinueWith(t => concurrencySemaphore.Dispose());
                     _isWorking = false;
                 }
 
@@ -171,6 +171,7 @@ namespace BusinessIntelligenceUploader
                 }
 
                 cts = new CancellationTokenSource();
+                _taskList.Clear();
 
                 foreach (var fileItem in _parserFileList)
                 {
@@ -281,8 +282,10 @@ namespace BusinessIntelligenceUploader
             {
                 return Task<BIManagerStatus>.Run(() =>
                 {
-                    SemanticsStatistics statParser = new SemanticsStatistics(_parserFileList, Client_DeviceID);
-                    statParser.ParserAndStatistics();
+                    using (SemanticsStatistics statParser = new SemanticsStatistics(_parserFileList, Client_DeviceID))
+                    {
+                        statParser.ParserAndStatistics();
+                    }
                     return _managerStatus;
                 });
             }

@@ -146,9 +146,10 @@ namespace BusinessIntelligenceUploader
             combined.Add((byte)((source.Length + keyBytes.Length) % 256));
             combined.AddRange(source);
 
-            var hashAlg = new SHA512Cng();
-
-            return hashAlg.ComputeHash(combined.ToArray());
+            using (var hashAlg = new SHA512Cng())
+            {
+                return hashAlg.ComputeHash(combined.ToArray());
+            }
         }
 
         public void Dispose()

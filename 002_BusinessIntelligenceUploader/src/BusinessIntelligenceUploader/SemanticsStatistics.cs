@@ -46,6 +46,7 @@ namespace BusinessIntelligenceUploader
             try
             {
                 _parserFileName = fileName;
+                _parsedFileNames.Add(fileName);
                 using (StreamReader sr = new StreamReader(fileName))
                 {
                     string recordItem = string.Empty;
@@ -70,7 +71,7 @@ namespace BusinessIntelligenceUploader
                 {
                     try
                     {
-                        File.Delete(_parserFileName);
+                        _parsedFileNames.ForEach(File.Delete);
                     }
                     catch { }
                 }
@@ -83,14 +84,23 @@ namespace BusinessIntelligenceUploader
                 {
                     try
                     {
-                        File.Delete(_parserFileName);
+                        _parsedFileNames.ForEach(File.Delete);
                     }
                     catch (Exception ) { }
                     return;
                 });                
             }
             else
+            {
                 uploader.SetSourceData(_parserFileName, _statisticsContainer);
+                // The uploader deletes the last parsed file once the server has taken the report,
+                // which counts every parsed file: the others go with it.
+                try
+                {
+                    if (!File.Exists(_parserFileName)) _parsedFileNames.ForEach(File.Delete);
+                }
+                catch (Exception ) { }
+            }
         }
         public Dictionary<string, GiftBoxAccountEvents> GetStatisticsData()
         {
@@ -236,6 +246,7 @@ namespace BusinessIntelligenceUploader
         private string _currentBriveriaIdKey;
         private AesDesktopEncryptDecrypt _aesHelper;
         private string _parserFileName;
+        private List<string> _parsedFileNames = new List<string>();
         private List<string> _sourceList;
         int index, resultIndex;
     }

@@ -193,7 +193,8 @@ namespace BusinessIntelligenceUploader
                 }
 
                 Regex regMatch = new Regex(@"\d");
-                modelSeries = modelSeries.Substring(0, regMatch.Match(modelSeries).Index);
+                Match digit = regMatch.Match(modelSeries);
+                modelSeries = digit.Success ? modelSeries.Substring(0, digit.Index) : modelSeries;
             }
             catch(Exception)
             {
@@ -298,10 +299,13 @@ namespace BusinessIntelligenceUploader
             string osVer = string.Empty;
             try
             {
-                var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
-                var info = searcher.Get().Cast<ManagementObject>().FirstOrDefault();
-                var caption = info.Properties["Caption"].Value.ToString();
-                osVer = info.Properties["Version"].Value.ToString();
+                using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem"))
+                using (var collection = searcher.Get())
+                {
+                    var info = collection.Cast<ManagementObject>().FirstOrDefault();
+                    var caption = info.Properties["Caption"].Value.ToString();
+                    osVer = info.Properties["Version"].Value.ToString();
+                }
             }
             catch (Exception)
             {
@@ -325,9 +329,12 @@ namespace BusinessIntelligenceUploader
             string modelDesc = string.Empty;
             try
             {
-                var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystem");
-                var info = searcher.Get().Cast<ManagementObject>().FirstOrDefault();
-                companyDesc = info.Properties["Manufacturer"].Value.ToString();
+                using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystem"))
+                using (var collection = searcher.Get())
+                {
+                    var info = collection.Cast<ManagementObject>().FirstOrDefault();
+                    companyDesc = info.Properties["Manufacturer"].Value.ToString();
+                }
                 modelDesc = string.IsNullOrEmpty(Client_DeviceModel) ? GetModelName() : Client_DeviceModel;
             }
             catch (Exception)

@@ -64,13 +64,14 @@ namespace BusinessIntelligenceUploader.SMBIOS
                 ManagementScope scope = new ManagementScope(@"\\.\ROOT\WMI");
 
                 ObjectQuery objectQuery = new ObjectQuery(@"SELECT * FROM MSSmBios_RawSMBiosTables Where InstanceName=""SMBiosData""");
-                ManagementObjectSearcher smBiosData = new ManagementObjectSearcher(scope, objectQuery);
-                ManagementObjectCollection datas = smBiosData.Get();
-
                 byte[] buffer = null;
-                foreach (var smBiosStruct in datas)
+                using (ManagementObjectSearcher smBiosData = new ManagementObjectSearcher(scope, objectQuery))
+                using (ManagementObjectCollection datas = smBiosData.Get())
                 {
-                    buffer = (byte[])((ManagementObject)smBiosStruct)[@"SMBiosData"];
+                    foreach (var smBiosStruct in datas)
+                    {
+                        buffer = (byte[])((ManagementObject)smBiosStruct)[@"SMBiosData"];
+                    }
                 }
 
                 if (buffer != null)
@@ -99,7 +100,8 @@ namespace BusinessIntelligenceUploader.SMBIOS
                             _table.Add(data);
                             j = i;
                         }
-                        if (i >= buffer.Length)
+                        // A single byte left after the last structure holds none.
+                        if (i >= buffer.Length - 1)
                             break;
                     }
                 }
