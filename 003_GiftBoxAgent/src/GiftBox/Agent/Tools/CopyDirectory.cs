@@ -30,7 +30,8 @@ namespace GiftBox.Agent.Tools
         }
         /// <summary>
         /// Copies the files first, then each subfolder depth-first. An error at this level stops
-        /// the rest of this level and is logged as Critical.
+        /// the rest of this level and is logged as Critical; an error in a subfolder makes the
+        /// result false too.
         /// </summary>
         public static bool CopyAll(DirectoryInfo source, DirectoryInfo target)
         {
@@ -47,7 +48,7 @@ namespace GiftBox.Agent.Tools
                 foreach (DirectoryInfo diSourceSubDir in source.GetDirectories())
                 {
                     DirectoryInfo nextTargetSubDir = target.CreateSubdirectory(diSourceSubDir.Name);
-                    CopyAll(diSourceSubDir, nextTargetSubDir);
+                    result &= CopyAll(diSourceSubDir, nextTargetSubDir);
                 }
             }
             catch (Exception ex)
