@@ -108,6 +108,9 @@ namespace BusinessIntelligence.Tests
         public async Task TaskListAndHttpUploadSendTheSameReport()
         {
             string first = await RecordFile("bob");
+            // A run whose tasks fail (no key) keeps the file, and leaves nothing that fails the next run.
+            Assert.Equal(BIManagerStatus.Fail, Upload(_controller.StartTaskListAsync, Path.GetDirectoryName(first), null));
+            Assert.True(File.Exists(first));
             Assert.Equal(BIManagerStatus.Success, Upload(_controller.StartTaskListAsync, Path.GetDirectoryName(first)));
             AssertUploadedOnce(first, "bob");
 
@@ -115,18 +118,6 @@ namespace BusinessIntelligence.Tests
             string second = await RecordFile("bob");
             Assert.Equal(BIManagerStatus.Success, Upload(_controller.StartHttpUploadAsync, Path.GetDirectoryName(second)));
             AssertUploadedOnce(second, "bob");
-        }
-
-        [Fact]
-        public async Task ARunAfterAFailedTaskListRunSucceeds()
-        {
-            string failed = await RecordFile("bob");
-            Assert.Equal(BIManagerStatus.Fail, Upload(_controller.StartTaskListAsync, Path.GetDirectoryName(failed), null));
-            Assert.True(File.Exists(failed));
-
-            string file = await RecordFile("bob");
-            Assert.Equal(BIManagerStatus.Success, Upload(_controller.StartTaskListAsync, Path.GetDirectoryName(file)));
-            AssertUploadedOnce(file, "bob");
         }
 
         [Fact]
