@@ -16,24 +16,18 @@ namespace BusinessIntelligenceDesktopRecorder
         {
             if (string.IsNullOrEmpty(serialNumber))
             {
-                using (var shaHelper = new ShaComputeHash())
-                {
-                    this._sKey = Encoding.UTF8.GetBytes(
-                        "YOUR_DEFAULT_ENCRYPTION_KEY_PLACEHOLDER");
-                }
+                this._sKey = Encoding.UTF8.GetBytes(
+                    "YOUR_DEFAULT_ENCRYPTION_KEY_PLACEHOLDER");
             }
             else
             {
-                using (var shaHelper = new ShaComputeHash())
-                {
-                    this._sKey = Encoding.UTF8.GetBytes(serialNumber);
-                }
+                this._sKey = Encoding.UTF8.GetBytes(serialNumber);
             }
         }
 
         public Task<string> Encrypt(string source)
         {
-            return Task.Run<string>(() =>
+            return Task.Run(() =>
             {
                 if (string.IsNullOrEmpty(source)) return "";
                 try
@@ -97,7 +91,7 @@ namespace BusinessIntelligenceDesktopRecorder
         {
             IV = new byte[this.keyLength];
             byte[] rslt = new byte[this.keyLength * 2];
-            if (this._sKey.Length >= 16)
+            if (this._sKey.Length >= this.keyLength)
             {
                 Array.Copy(_sKey, IV, this.keyLength);
             }

@@ -50,7 +50,6 @@ namespace BusinessIntelligenceUploader
             // Allows up to 10 concurrent connections per endpoint, which is more than the two
             // parallel uploads the batch path permits.
             ServicePointManager.DefaultConnectionLimit = 10;
-            ServicePointManager.SecurityProtocol = ServicePointManager.SecurityProtocol;
             // The Date header is fixed when the client is created; SetHttpClientUploadDateTime
             // refreshes it at the start of each batch.
             _singleHttpClient.DefaultRequestHeaders.Add("Date", DateTime.Now.ToString("ddd, dd MMM yyyy HH:mm:ss zzzz", new CultureInfo("en-US")));
@@ -153,7 +152,7 @@ namespace BusinessIntelligenceUploader
         private void SendSingleHttpClientPost()
         {
             byte[] buffer = ProtoSerialize(_reportData);
-            if ((buffer == null) || (!(buffer is null) && (buffer.Length == 0)))
+            if ((buffer == null) || (buffer.Length == 0))
             {
                 return;
             }
@@ -208,7 +207,7 @@ namespace BusinessIntelligenceUploader
                 using (HttpClient client = new HttpClient())
                 {
                     byte[] buffer = ProtoSerialize(_reportData);
-                    if ((buffer == null) || (!(buffer is null) && (buffer.Length == 0)))
+                    if ((buffer == null) || (buffer.Length == 0))
                     {
                         return;
                     }
@@ -266,7 +265,7 @@ namespace BusinessIntelligenceUploader
                 {
                     using (Stream stream2 = response.GetResponseStream())
                     {
-                        using (System.IO.StreamReader reader = new System.IO.StreamReader(stream2))
+                        using (StreamReader reader = new StreamReader(stream2))
                         {
                             s = reader.ReadToEnd();
                         }
@@ -344,12 +343,10 @@ namespace BusinessIntelligenceUploader
             {
                 try
                 {
-                    T local = default(T);
                     using (MemoryStream ms = new MemoryStream(data))
                     {
-                        local = ProtoBuf.Serializer.Deserialize<T>(ms);
+                        return ProtoBuf.Serializer.Deserialize<T>(ms);
                     }
-                    return local;
                 }
                 catch (Exception exception)
                 {

@@ -54,7 +54,7 @@ namespace BusinessIntelligenceUploader
             BIManagerStatus result = BIManagerStatus.Fail;
             _isWorking = true;
             
-            return Task<BIManagerStatus>.Run(() =>
+            return Task.Run(() =>
             {
                 SyncPlatformInfo();
                 result = GetParserFileList();
@@ -84,7 +84,7 @@ namespace BusinessIntelligenceUploader
                                 concurrencySemaphore.Wait();
                                 // Each task gets its own parser and uploader, so the per-instance
                                 // report data is not shared between files.
-                                using (SemanticsStatistics statParser = new SemanticsStatistics(_parserFileList, UnBoxingKey.ToString().Trim()))
+                                using (SemanticsStatistics statParser = new SemanticsStatistics(_parserFileList, UnBoxingKey.Trim()))
                                 {
                                     using (ClientHttpUploader uploader = new ClientHttpUploader(this))
                                     {
@@ -110,11 +110,11 @@ namespace BusinessIntelligenceUploader
                         _taskList.Add(task);
                     }
 
-                    // Waits up to 10 minutes. On timeout the result combines Fail and Success to
-                    // mark partial completion, and tasks still running continue unobserved.
+                    // Waits up to 10 minutes. On timeout the result is Fail | Success, which is Fail
+                    // (Success is 0), and tasks still running continue unobserved.
                     if (!Task.WaitAll(_taskList.ToArray(), 600000, cts.Token))
                     {
-                        result = (BIManagerStatus)(BIManagerStatus.Fail | BIManagerStatus.Success);
+                        result = BIManagerStatus.Fail | BIManagerStatus.Success;
                     }
                     else
                     {
@@ -161,7 +161,7 @@ namespace BusinessIntelligenceUploader
             {
                 return Task.FromException<BIManagerStatus>(new DirectoryNotFoundException("The source path is invalid"));
             }
-            return Task.Run<BIManagerStatus>(delegate
+            return Task.Run(delegate
             {
                 this.SyncPlatformInfo();
                 if (this.GetParserFileList() != BIManagerStatus.Success)
@@ -177,7 +177,7 @@ namespace BusinessIntelligenceUploader
                 {
                     _taskList.Add(Task.Factory.StartNew(() =>
                     {
-                        using (SemanticsStatistics statParser = new SemanticsStatistics(_parserFileList, UnBoxingKey.ToString().Trim()))
+                        using (SemanticsStatistics statParser = new SemanticsStatistics(_parserFileList, UnBoxingKey.Trim()))
                         {
                             using (ClientHttpUploader uploader = new ClientHttpUploader(this))
                             {
@@ -195,7 +195,7 @@ namespace BusinessIntelligenceUploader
                     // fall into the catch below.
                     if (!Task.WaitAll(_taskList.ToArray(), 300000, cts.Token))
                     {
-                        result = (BIManagerStatus)(BIManagerStatus.Fail | BIManagerStatus.Success);
+                        result = BIManagerStatus.Fail | BIManagerStatus.Success;
                     }
                     else
                     {
@@ -257,7 +257,7 @@ namespace BusinessIntelligenceUploader
 
         private async Task ParserAndUploadAsync(string fileName)
         {
-            using (SemanticsStatistics statParser = new SemanticsStatistics(_parserFileList, UnBoxingKey.ToString().Trim())) 
+            using (SemanticsStatistics statParser = new SemanticsStatistics(_parserFileList, UnBoxingKey.Trim())) 
             { 
                 using (ClientHttpUploader uploader = new ClientHttpUploader(this))
                 {
@@ -280,7 +280,7 @@ namespace BusinessIntelligenceUploader
             SyncPlatformInfo();
             if (GetParserFileList() == BIManagerStatus.Success)
             {
-                return Task<BIManagerStatus>.Run(() =>
+                return Task.Run(() =>
                 {
                     using (SemanticsStatistics statParser = new SemanticsStatistics(_parserFileList, Client_DeviceID))
                     {
@@ -305,14 +305,14 @@ namespace BusinessIntelligenceUploader
                 {
                     // Replaces the list object, so code holding the old reference, such as running
                     // parsers, keeps the stale list.
-                    this._parserFileList = Directory.GetFiles(this._parserSource, "*.abi").ToList<string>();
+                    this._parserFileList = Directory.GetFiles(this._parserSource, "*.abi").ToList();
                 }
                 if (Directory.Exists(this._parserWin32Source))
                 {
-                    this._parserFileList.AddRange(Directory.GetFiles(this._parserWin32Source, "*.abi").ToList<string>());
+                    this._parserFileList.AddRange(Directory.GetFiles(this._parserWin32Source, "*.abi").ToList());
                 }
 
-                foreach (string item in _parserFileList.ToList<string>())
+                foreach (string item in _parserFileList.ToList())
                 {
                     try
                     {
@@ -393,7 +393,7 @@ namespace BusinessIntelligenceUploader
                 {
                     // Values of 720 and above are capped at 720; zero and negative values are
                     // ignored and the previous interval is kept.
-                    this._scheduleInterval = ((value - 720) >= 0) ? 720 : value;
+                    this._scheduleInterval = (value >= 720) ? 720 : value;
                 }
             }
         }
@@ -473,7 +473,7 @@ namespace BusinessIntelligenceUploader
                     this.Client_TailNumber = string.Empty;
                     return;
                 }
-                string keyStr = this._unboxingKey.ToString().Trim();
+                string keyStr = this._unboxingKey.Trim();
                 // Keeps the last four characters of the trimmed key, so "ABCDEF" gives "CDEF";
                 // keys of four characters or fewer are used whole.
                 this.Client_TailNumber = (keyStr.Length > 4) ? keyStr.Remove(0, keyStr.Length - 4) : keyStr;

@@ -49,12 +49,11 @@ namespace BusinessIntelligenceUploader
                 _parsedFileNames.Add(fileName);
                 using (StreamReader sr = new StreamReader(fileName))
                 {
-                    string recordItem = string.Empty;
-                    while ((recordItem = sr.ReadLine()) is string)
+                    string recordItem;
+                    while ((recordItem = sr.ReadLine()) != null)
                     {
                         var item = _aesHelper.Decrypt(recordItem);
                         MergeStatisticsRecord(item, GetRecordType(item));
-                        recordItem = string.Empty;
                     }
                 }
             }
