@@ -30,7 +30,7 @@ namespace BusinessIntelligenceUploader
         /// and instances until the process restarts.
         /// </summary>
         private static long ticker;
-        private static object _tokenlocker;
+        private static object _serializeLock;
         private static HttpClient _singleHttpClient;
         private static ConcurrentStack<string> resultData;
         private static ConcurrentStack<string> resultfailData;
@@ -43,7 +43,7 @@ namespace BusinessIntelligenceUploader
         static ClientHttpUploader()
         {
             ticker = 0L;
-            _tokenlocker = new object();
+            _serializeLock = new object();
             _singleHttpClient = new HttpClient();
             resultData = new ConcurrentStack<string>();
             resultfailData = new ConcurrentStack<string>();
@@ -240,13 +240,13 @@ namespace BusinessIntelligenceUploader
         {
             try
             {
-                string str = "";
+                string url = "";
                 using (var crypto = new CryptoURLHelper())
                 {
-                    str = crypto.GetCode(_isDebugMode ? _biDebugURL : _biReleaseURL, _platformInfoProvider.InitHeader);
+                    url = crypto.GetCode(_isDebugMode ? _biDebugURL : _biReleaseURL, _platformInfoProvider.InitHeader);
                 }
 
-                WebRequest request = WebRequest.Create(str);
+                WebRequest request = WebRequest.Create(url);
                 request.Method = "POST";
                 ((HttpWebRequest)request).UserAgent = _platformInfoProvider.Client_UserAgent;
                 ((HttpWebRequest)request).Date = DateTime.UtcNow;
@@ -295,7 +295,7 @@ namespace BusinessIntelligenceUploader
             {
                 // The static lock serializes all protobuf encoding across uploader instances
                 // running on parallel tasks.
-                lock (_tokenlocker)
+                lock (_serializeLock)
                 {
                     using (MemoryStream ms = new MemoryStream())
                     {

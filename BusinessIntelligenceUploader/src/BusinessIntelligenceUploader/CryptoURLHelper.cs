@@ -19,34 +19,34 @@ namespace BusinessIntelligenceUploader
         /// </summary>
         public string GetCode(string source, byte[] InitHeader)
         {
-            var DesCrypto = string.Empty;
+            var decrypted = string.Empty;
             try
             {
                 byte[] bytes = Convert.FromBase64String(source);
                 // The header is reversed here and again in GenerateKeyIV, so the two reversals
                 // cancel out and the header's original byte order is used.
                 var IV = InitHeader.Reverse().ToArray();
-                var desBytes = AESDecrypt(bytes, IV);
-                DesCrypto = Encoding.UTF8.GetString(desBytes);
+                var decryptedBytes = AESDecrypt(bytes, IV);
+                decrypted = Encoding.UTF8.GetString(decryptedBytes);
             }
             catch
             {
             }
-            return DesCrypto;
+            return decrypted;
         }
 
         private string CreateCode(string url, byte[] InitHeader)
         {
-            var Crypto = string.Empty;
+            var encrypted = string.Empty;
             try
             {
                 var data = Encoding.UTF8.GetBytes(url);
-                Crypto = Convert.ToBase64String(AESEncrypt(data, InitHeader.Reverse().ToArray()));
+                encrypted = Convert.ToBase64String(AESEncrypt(data, InitHeader.Reverse().ToArray()));
             }
             catch
             {
             }
-            return Crypto;
+            return encrypted;
         }
 
         private byte[] AESEncrypt(byte[] source, byte[] key)

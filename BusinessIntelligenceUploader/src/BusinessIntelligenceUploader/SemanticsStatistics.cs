@@ -150,10 +150,10 @@ namespace BusinessIntelligenceUploader
         {
             try
             {
-                var briveriaIds = new GiftBoxBriveriaId();
-                briveriaIds = (GiftBoxBriveriaId)GiftBoxRecordCast(briveriaIds, recordInfo);
-                _currentBriveriaIdKey = briveriaIds?.BRIVERIA_CUS_ID ?? "none";
-                briveriaIds?.Dispose();
+                var briveriaId = new GiftBoxBriveriaId();
+                briveriaId = (GiftBoxBriveriaId)GiftBoxRecordCast(briveriaId, recordInfo);
+                _currentBriveriaIdKey = briveriaId?.BRIVERIA_CUS_ID ?? "none";
+                briveriaId?.Dispose();
             }
             catch (Exception)
             {
