@@ -34,10 +34,10 @@ namespace BusinessIntelligenceDesktopRecorder
 						aesCrypto.Key = GenerateInternalKeyAndIV();
 						aesCrypto.IV = IV;
 
-						using (var en = aesCrypto.CreateEncryptor(aesCrypto.Key, aesCrypto.IV))
+						using (var encryptor = aesCrypto.CreateEncryptor(aesCrypto.Key, aesCrypto.IV))
 						{
 							var encoded = Encoding.UTF8.GetBytes(source);
-							var result = en.TransformFinalBlock(encoded, 0, encoded.Length);
+							var result = encryptor.TransformFinalBlock(encoded, 0, encoded.Length);
 
 							return Convert.ToBase64String(result) + " \r\n";
 						}
@@ -68,11 +68,11 @@ namespace BusinessIntelligenceDesktopRecorder
 					aes.Key = GenerateInternalKeyAndIV();
 					aes.IV = IV;
 
-					using (ICryptoTransform dec = aes.CreateDecryptor(aes.Key, aes.IV))
+					using (ICryptoTransform decryptor = aes.CreateDecryptor(aes.Key, aes.IV))
 					{
 						using (MemoryStream ms = new MemoryStream(Convert.FromBase64String(source)))
 						{
-							using (CryptoStream cs = new CryptoStream(ms, dec, CryptoStreamMode.Read))
+							using (CryptoStream cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read))
 							{
 								using (StreamReader sr = new StreamReader(cs))
 								{

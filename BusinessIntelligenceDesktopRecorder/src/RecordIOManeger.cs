@@ -74,18 +74,18 @@ namespace BusinessIntelligenceDesktopRecorder
 			await _writeLock.WaitAsync();
 			try
 			{
-				using (FileStream inputStream = new FileStream(_location + fileName, FileMode.Append))
+				using (FileStream recordStream = new FileStream(_location + fileName, FileMode.Append))
 				{
 					if (string.IsNullOrEmpty(param)) return;
 
 					//Write
-					inputStream.Seek(0, SeekOrigin.End);
+					recordStream.Seek(0, SeekOrigin.End);
 					using (var aesEncrypt = new AesDesktopEncryptDecrypt(_serialNumber))
 					{
 						string base64Encrypt = await aesEncrypt.Encrypt(param);
-						await inputStream.WriteAsync(Encoding.UTF8.GetBytes(base64Encrypt), 0,
+						await recordStream.WriteAsync(Encoding.UTF8.GetBytes(base64Encrypt), 0,
 														Encoding.UTF8.GetBytes(base64Encrypt).Length);
-						await inputStream.FlushAsync();
+						await recordStream.FlushAsync();
 					}
 				}
 
@@ -116,7 +116,7 @@ namespace BusinessIntelligenceDesktopRecorder
 			await _writeLock.WaitAsync();
 			try
 			{
-				using (FileStream inputStream = new FileStream(_location + _fileName, FileMode.Append))
+				using (FileStream recordStream = new FileStream(_location + _fileName, FileMode.Append))
 				{
 					if (string.IsNullOrEmpty(param))
 					{
@@ -124,15 +124,15 @@ namespace BusinessIntelligenceDesktopRecorder
 					}
 
 					//Write
-					inputStream.Seek(0, SeekOrigin.End);
+					recordStream.Seek(0, SeekOrigin.End);
 					using (var aesEncrypt = new AesDesktopEncryptDecrypt(_serialNumber))
 					{
 						string base64Encrypt = await aesEncrypt.Encrypt(param);
-						inputStream.Write(Encoding.UTF8.GetBytes(base64Encrypt), 0,
+						recordStream.Write(Encoding.UTF8.GetBytes(base64Encrypt), 0,
 											Encoding.UTF8.GetBytes(base64Encrypt).Length);
-						inputStream.Flush();
+						recordStream.Flush();
 					}
-					inputStream.Close();
+					recordStream.Close();
 				}
 			}
 			catch (Exception e)
@@ -161,19 +161,19 @@ namespace BusinessIntelligenceDesktopRecorder
 			_writeLock.Wait();
 			try
 			{
-				using (FileStream inputStream = new FileStream(_location + _fileName, FileMode.Append))
+				using (FileStream recordStream = new FileStream(_location + _fileName, FileMode.Append))
 				{
 					//Write
-					inputStream.Seek(0, SeekOrigin.End);
+					recordStream.Seek(0, SeekOrigin.End);
 					using (var aesEncrypt = new AesDesktopEncryptDecrypt(_serialNumber))
 					{
 						string base64Encrypt = aesEncrypt.Encrypt(
 							HitDataContract.Builder(BRIVERIA_ID)).Result;
-						inputStream.Write(Encoding.UTF8.GetBytes(base64Encrypt), 0,
+						recordStream.Write(Encoding.UTF8.GetBytes(base64Encrypt), 0,
 							Encoding.UTF8.GetBytes(base64Encrypt).Length);
-						inputStream.Flush();
+						recordStream.Flush();
 					}
-					inputStream.Close();
+					recordStream.Close();
 				}
 			}
 			catch (Exception e)

@@ -122,7 +122,7 @@ namespace BusinessIntelligenceDesktopRecorder
 			_recordDispatcher.EnqueueImmediatelyHit(info, fileName);
 		}
 
-		private void CalculatePageViwPeriod(string category, USER_VIEW_PAGES page, APP_SUBJECTS subject)
+		private void CalculatePageViewPeriod(string category, USER_VIEW_PAGES page, APP_SUBJECTS subject)
 		{
 			//Init page view
 			_currentPageView.Category = category;
@@ -165,7 +165,7 @@ namespace BusinessIntelligenceDesktopRecorder
 
 		public void RecordCustomizePageView(string category, USER_VIEW_PAGES page, APP_SUBJECTS subject)
 		{
-			this.CalculatePageViwPeriod(category, page, subject);
+			this.CalculatePageViewPeriod(category, page, subject);
 		}
 
 		public void RecordCustomizeAccountPageView(string category, APP_SUBJECTS subject, bool pageUnLoad = false)

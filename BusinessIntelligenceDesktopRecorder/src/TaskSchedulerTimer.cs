@@ -11,8 +11,8 @@ namespace BusinessIntelligenceDesktopRecorder
 		{
 			Task.Delay(dueTime, Token).ContinueWith((t, s) =>
 			{
-				var t2 = (Tuple<TaskTimerCallback, object>)s;
-				t2.Item1(t2.Item2);
+				var callbackAndState = (Tuple<TaskTimerCallback, object>)s;
+				callbackAndState.Item1(callbackAndState.Item2);
 			}, Tuple.Create(callback, state),
 				CancellationToken.None,
 				TaskContinuationOptions.NotOnCanceled | TaskContinuationOptions.NotOnFaulted | TaskContinuationOptions.ExecuteSynchronously,
